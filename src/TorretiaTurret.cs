@@ -551,7 +551,7 @@ namespace RalveDor.Scripts
                 return;
             }
 
-            if (_nextBarrelIdToUse > _barrelList.Count)
+            if (_nextBarrelIdToUse >= _barrelList.Count)
             {
                 return;
             }
@@ -592,7 +592,7 @@ namespace RalveDor.Scripts
                 return;
             }
 
-            if (_nextBarrelIdToUse > _barrelList.Count)
+            if (_nextBarrelIdToUse >= _barrelList.Count)
             {
                 return;
             }
