@@ -38,9 +38,10 @@ namespace RalveDor.Scripts
             }
 
             float root = (float)Math.Sqrt(discriminant);
-            float first = Math.Min((-b - root) / (2f * a), (-b + root) / (2f * a));
-            float second = Math.Max((-b - root) / (2f * a), (-b + root) / (2f * a));
-            return first > 0f ? first : Math.Max(second, 0f);
+            float oneTime = (-b - root) / (2f * a);
+            float otherTime = (-b + root) / (2f * a);
+            float first = Math.Min(oneTime, otherTime);
+            return first > 0f ? first : Math.Max(Math.Max(oneTime, otherTime), 0f);
         }
 
         /// <summary>
