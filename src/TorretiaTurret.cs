@@ -933,7 +933,7 @@ namespace RalveDor.Scripts
                 HitData hitData = _hitData.Clone();
                 hitData.m_hitCollider = hit.collider;
                 hitData.m_point = hit.point;
-                hitData.m_dir = directionQuat.eulerAngles;
+                hitData.m_dir = directionQuat * Vector3.forward;
                 ApplyDamageToCharacterHit(characterHit, hitData);
             }
 
@@ -971,12 +971,19 @@ namespace RalveDor.Scripts
             Jotunn.Logger.LogDebug($"### Turret[{gameObject.GetInstanceID()}]: DamageAreaTargets: {hitPosition}");
             // Damage falls off with distance from the hit; players get no blunt/pierce damage
             Collider[] objectsInAreaRange = Physics.OverlapSphere(hitPosition, DamageRadius, _rayMaskSolids);
+            // A character with several colliders in the sphere is damaged once.
+            HashSet<Character> charactersDamaged = new HashSet<Character>();
             foreach (var collider in objectsInAreaRange)
             {
                 Character characterHit = collider.transform.root.gameObject.GetComponent<Character>();
                 if (characterHit == null)
                 {
                     Jotunn.Logger.LogDebug($"### Turret[{gameObject.GetInstanceID()}]: DamageAreaTargets: hit is not a char, skipping");
+                    continue;
+                }
+
+                if (!charactersDamaged.Add(characterHit))
+                {
                     continue;
                 }
 
@@ -1108,7 +1115,7 @@ namespace RalveDor.Scripts
                 HitData hitData = _hitData.Clone();
                 hitData.m_hitCollider = hit.collider;
                 hitData.m_point = hit.point;
-                hitData.m_dir = _missileGameObject.transform.rotation.eulerAngles;
+                hitData.m_dir = _missileGameObject.transform.forward;
                 Character characterHit = hit.collider.transform.root.gameObject.GetComponent<Character>();
                 if (characterHit != null)
                 {

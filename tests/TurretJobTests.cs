@@ -147,13 +147,17 @@ public class TurretJobTests : TurretWorld
     }
 
     [Fact]
-    public void MissileHitsItsTargetAndItsBlastFallsOffWithDistanceAndSparesPlayers()
+    public void MissileHitsItsTargetAndItsBlastFallsOffWithDistanceHitsEachCreatureOnceAndSparesPlayers()
     {
         TorretiaTurret configured = Turret("MissileGun");
         GameObject turret = PlaceTurret("MissileGun", Vector3.zero);
         Character troll = PlaceCharacter(Character.Faction.ForestMonsters, new Vector3(0f, 1f, 30f), 500f);
         Character beside = PlaceCharacter(Character.Faction.ForestMonsters, new Vector3(2.5f, 1f, 31f), 500f);
         Character player = PlaceCharacter(Character.Faction.Players, new Vector3(-2f, 1f, 31f));
+        // A second collider on the same creature, as a hitbox, must not add a second blast.
+        var hitbox = new GameObject("Hitbox") { layer = LayerMask.NameToLayer("hitbox") };
+        hitbox.transform.SetParent(beside.transform, false);
+        hitbox.AddComponent<SphereCollider>();
         GameObject missile = Part(turret, "MissilePrefab");
 
         RunUntil(() => missile.activeSelf, 2f);
