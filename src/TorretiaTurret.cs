@@ -288,11 +288,11 @@ namespace RalveDor.Scripts
             return HelperLib.GetChildGameObject(gameObject, $"LaunchPosition{id}");
         }
 
-        private Barrel TurnGameObjectIntoBarrel(GameObject gameObject)
+        private Barrel TurnGameObjectIntoBarrel(GameObject barrelGameObject)
         {
-            GameObject launchEffect = HelperLib.GetChildGameObject(gameObject, "LaunchEffect");
-            GameObject launchAudio = HelperLib.GetChildGameObject(gameObject, "LaunchAudio");
-            return new Barrel(gameObject, launchEffect, launchAudio);
+            GameObject launchEffect = HelperLib.GetChildGameObject(barrelGameObject, "LaunchEffect");
+            GameObject launchAudio = HelperLib.GetChildGameObject(barrelGameObject, "LaunchAudio");
+            return new Barrel(barrelGameObject, launchEffect, launchAudio);
         }
 
         public void Initialize(TurretConfig turretConfig)
@@ -839,8 +839,8 @@ namespace RalveDor.Scripts
             }
 
             // Colliders sit under child objects, so the Character is looked up on the root.
-            var getComponent = hit.collider.transform.root.gameObject.GetComponent<Character>();
-            if (getComponent == null)
+            var characterInBetween = hit.collider.transform.root.gameObject.GetComponent<Character>();
+            if (characterInBetween == null)
             {
                 Jotunn.Logger.LogWarning($"### Turret[{gameObject.GetInstanceID()}]: WARNING: Target search: Unexpected scanline hit, NOT A CHARACTER: {hit.collider.transform.root.gameObject.name}");
                 HelperLib.PrintOutGameObjectInfo(hit.collider.transform.root.gameObject);
@@ -848,13 +848,13 @@ namespace RalveDor.Scripts
             }
 
             // Target hit itself: Ignore and return as fast as possible
-            if (getComponent == character)
+            if (characterInBetween == character)
             {
                 return false;
             }
 
             // Only players count as blocking
-            if (getComponent.GetFaction() != Character.Faction.Players)
+            if (characterInBetween.GetFaction() != Character.Faction.Players)
             {
                 return false;
             }
@@ -865,9 +865,9 @@ namespace RalveDor.Scripts
         private bool ValidateTargetAgainstRotateRestrictions(Vector3 targetVelocity, Character characterEvaluated, DegreesSpecifier aimResult)
         {
             // Predict target location based on last move and estimated missile travel time
-            float missileVelocity = 1000.0f; // We can't adjust it here so just tell it's to fly insanely fast
+            float shotSpeed = 1000.0f; // We can't adjust it here so just tell it's to fly insanely fast
             Vector3 targetLocation = characterEvaluated.transform.position;
-            targetLocation = MathHelper.FirstOrderIntercept(_turretAimPoint.transform.position, Vector3.zero, missileVelocity, targetLocation, targetVelocity);
+            targetLocation = MathHelper.FirstOrderIntercept(_turretAimPoint.transform.position, Vector3.zero, shotSpeed, targetLocation, targetVelocity);
 
             // Calculate aim
             MathHelper.GetDegreesBetweenAimAndTarget(
@@ -1055,11 +1055,11 @@ namespace RalveDor.Scripts
             var target = _target.GetCenterPoint();
 
             // Predict Target Location
-            var missileVelocity = 1000.0f; // We can't adjust it here so just tell it's to fly insanely fast
+            var shotSpeed = 1000.0f; // We can't adjust it here so just tell it's to fly insanely fast
             var targetLocation = MathHelper.FirstOrderIntercept(
                 _turretAimPoint.transform.position,
                 Vector3.zero,
-                missileVelocity,
+                shotSpeed,
                 target,
                 _target.m_currentVel);
 
@@ -1095,21 +1095,21 @@ namespace RalveDor.Scripts
                 }
                 
                 // Turn missle in turn rate direction towards target
-                var dir1 = targetLocation - _missileGameObject.transform.position;
+                var directionToTarget = targetLocation - _missileGameObject.transform.position;
                 // The turn rate is in radians per second. At 1.1 rad/s and 0.02 s that is about
                 // 1.26° per frame.
-                var dir2 = Vector3.RotateTowards(_missileGameObject.transform.forward, dir1,
-                    _missileTurnRate * Time.deltaTime, 0.0f); // newDirection
-                _missileGameObject.transform.rotation = Quaternion.LookRotation(dir2);
+                var newDirection = Vector3.RotateTowards(_missileGameObject.transform.forward, directionToTarget,
+                    _missileTurnRate * Time.deltaTime, 0.0f);
+                _missileGameObject.transform.rotation = Quaternion.LookRotation(newDirection);
             }
             
             // Fly straight ahead, keeping turn impact in mind
-            var positionToUpdate = _missileGameObject.transform.position;
+            var previousPosition = _missileGameObject.transform.position;
             _missileGameObject.transform.position += _missileGameObject.transform.forward * _missileVelocity * Time.deltaTime;
             
             // Process incoming damage, ray traced to not skip high speed frame-collisions
-            float missilePhysicsSphereRadius = Vector3.Distance(positionToUpdate, _missileGameObject.transform.position);
-            if (Physics.Raycast(new Ray(positionToUpdate, _missileGameObject.transform.forward), out RaycastHit hit, missilePhysicsSphereRadius, _rayMaskSolids))
+            float distanceFlown = Vector3.Distance(previousPosition, _missileGameObject.transform.position);
+            if (Physics.Raycast(new Ray(previousPosition, _missileGameObject.transform.forward), out RaycastHit hit, distanceFlown, _rayMaskSolids))
             {
                 // Direct hit damage
                 HitData hitData = _hitData.Clone();
