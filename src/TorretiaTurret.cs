@@ -580,7 +580,7 @@ namespace RalveDor.Scripts
             // The flare starts 15 m above the turret base, not at the barrel.
             Vector3 startLocation = new Vector3(transform.position.x, transform.position.y + 15.0f, transform.position.z);
 
-            Jotunn.Logger.LogDebug($"### Turret[{gameObject.GetInstanceID()}]: Trigger Signal: {startLocation.ToString()}");
+            Jotunn.Logger.LogDebug($"### Turret[{gameObject.GetInstanceID()}]: Trigger Signal: {startLocation}");
             // Only the visual is sent. No damage is dealt by the signal turret.
             _zNetView.InvokeRPC(ZNetView.Everybody, "ZTD_FireSignalFlare", startLocation);
         }
@@ -866,8 +866,7 @@ namespace RalveDor.Scripts
         {
             // Predict target location based on last move and estimated missile travel time
             float shotSpeed = 1000.0f; // We can't adjust it here so just tell it's to fly insanely fast
-            Vector3 targetLocation = characterEvaluated.transform.position;
-            targetLocation = MathHelper.FirstOrderIntercept(_turretAimPoint.transform.position, Vector3.zero, shotSpeed, targetLocation, targetVelocity);
+            Vector3 targetLocation = MathHelper.FirstOrderIntercept(_turretAimPoint.transform.position, Vector3.zero, shotSpeed, characterEvaluated.transform.position, targetVelocity);
 
             // Calculate aim
             MathHelper.GetDegreesBetweenAimAndTarget(
@@ -1052,15 +1051,13 @@ namespace RalveDor.Scripts
 
         private void UpdateAimInfoForCurrentTarget()
         {
-            var target = _target.GetCenterPoint();
-
             // Predict Target Location
             var shotSpeed = 1000.0f; // We can't adjust it here so just tell it's to fly insanely fast
             var targetLocation = MathHelper.FirstOrderIntercept(
                 _turretAimPoint.transform.position,
                 Vector3.zero,
                 shotSpeed,
-                target,
+                _target.GetCenterPoint(),
                 _target.m_currentVel);
 
             // Now aim!
@@ -1079,13 +1076,11 @@ namespace RalveDor.Scripts
             // Guided Missile - steer towards the target while it is alive
             if (_target != null && !_target.IsDead())
             {
-                var target = _target.GetCenterPoint();
-            
                 var targetLocation = MathHelper.FirstOrderIntercept(
                     _missileGameObject.transform.position,
                     Vector3.zero,
                     0.0f,
-                    target,
+                    _target.GetCenterPoint(),
                     _target.m_currentVel);
 
                 // Don't go to tight on approach, otherwise we end up below the target...
@@ -1200,7 +1195,7 @@ namespace RalveDor.Scripts
         /// </summary>
         private void RPC_FireSignalFlare(long sender, Vector3 startLocation)
         {
-            Jotunn.Logger.LogDebug($"### Turret[{gameObject.GetInstanceID()}]: {DateTime.Now} - RPC_FireSignalFlare({startLocation.ToString()}) from {sender}");
+            Jotunn.Logger.LogDebug($"### Turret[{gameObject.GetInstanceID()}]: {DateTime.Now} - RPC_FireSignalFlare({startLocation}) from {sender}");
 
             GameObject instanceLaunchEffect = Instantiate(_signalLaunchEffect);
             instanceLaunchEffect.transform.position = _turretTilt.transform.position;
